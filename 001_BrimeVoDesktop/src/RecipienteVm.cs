@@ -1,0 +1,21 @@
+/*
+ * One editable row of a container table. Tipologia is an index into the shared Opcoes.Tipologias
+ * list, and quantity and capacity may be left empty.
+ */
+using CommunityToolkit.Mvvm.ComponentModel;
+using BrimeVo.Processos;
+
+namespace BrimeVo.Desktop;
+
+/// <summary>
+/// Uma linha da tabela de recipientes — os nomes saem da enciclopédia
+/// (#56).
+/// </summary>
+public partial class RecipienteVm : ObservableObject
+{
+    public string[] Tipologias => Opcoes.Tipologias;
+
+    [ObservableProperty] private int _tipologia;
+    [ObservableProperty] private decimal? _quantidade;
+    [ObservableProperty] private decimal? _capacidade;
+}
