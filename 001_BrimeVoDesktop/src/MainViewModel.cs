@@ -177,10 +177,10 @@ public partial class MainViewModel : ObservableObject
                 i.Subtitulo.Contains(termo, StringComparison.OrdinalIgnoreCase)) &&
             Filtro switch
             {
-                1 => i.Processo.Estado == EstadoProcesso.EmPreparacao,
-                2 => i.Processo.Estado == EstadoProcesso.EmAutorizacao,
-                3 => i.Processo.Estado == EstadoProcesso.Autorizado,
-                4 => i.Processo.Estado == EstadoProcesso.Arquivado,
+                1 => i.Processo.Estado == EstadoProcesso.EmCurso,
+                2 => i.Processo.Estado == EstadoProcesso.Pendente,
+                3 => i.Processo.Estado == EstadoProcesso.Concluido,
+                4 => i.Processo.Estado == EstadoProcesso.Cancelado,
                 5 => i.Diverge,
                 _ => true,
             }).ToList();

@@ -1,9 +1,9 @@
 /*
- * Registers the window with DialogosStatic when it is built and attaches a view model as its
- * DataContext, either one passed in or one created from a type. It also builds a list-entry layout
+ * Attaches a view model as the window's DataContext, either one passed in or one created from a
+ * type. It also builds a list-entry layout
  * in code: a two-column grid with a text stack on the left and a tag border on the right. Every
  * value in that layout comes from bindings on the item's DataContext, so the item must expose
- * Titulo, Subtitulo, Estado, Aviso, TemAviso and Etiqueta.
+ * Titulo, Subtitulo, Estado, Aviso, Diverge and Classe.
  */
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -14,19 +14,11 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using BrimeVo.Desktop.Servicos;
 
 namespace BrimeVo.Desktop
 {
     public partial class MainWindow : Window, IDialogos
     {
-        public MainWindow()
-        {
-            // Registration happens in the constructor, so every instance is handed to
-            // DialogosStatic before any view model is attached.
-            DialogosStatic.SetDependente(this);
-        }
-
         [RequiresUnreferencedCode("Calls Avalonia.Window.DataContext.set")]
         [RequiresDynamicCode("Calls Avalonia.Window.DataContext.set")]
         public void AcoplarViewModel(object viewModel) =>
@@ -89,8 +81,8 @@ namespace BrimeVo.Desktop
                 Foreground = new ImmutableSolidColorBrush(0xFFB45309)
             };
             aviso.Bind(TextBlock.TextProperty, new Binding("Aviso"));
-            // While TemAviso is false the warning is hidden and takes no space in the stack.
-            aviso.Bind(Visual.IsVisibleProperty, new Binding("TemAviso"));
+            // While Diverge is false the warning is hidden and takes no space in the stack.
+            aviso.Bind(Visual.IsVisibleProperty, new Binding("Diverge"));
             pilha.Children.Add(aviso);
 
             var moldura = new Border
@@ -107,7 +99,7 @@ namespace BrimeVo.Desktop
                 FontWeight = FontWeight.Bold,
                 Foreground = new ImmutableSolidColorBrush(0xFF1E4A8A)
             };
-            etiqueta.Bind(TextBlock.TextProperty, new Binding("Etiqueta"));
+            etiqueta.Bind(TextBlock.TextProperty, new Binding("Classe"));
             moldura.Child = etiqueta;
             grelha.Children.Add(moldura);
 

@@ -48,9 +48,9 @@ public partial class MainWindow : Window, IDialogos
         };
         Grid.SetColumn(estado, 1);
         estado.Bind(ItemsControl.ItemsSourceProperty, new Binding("Estados"));
-        // The selection is a position in the bound Estados list, so EstadoIndex only means
+        // The selection is a position in the bound Estados list, so Estado only means
         // something relative to that list's order.
-        estado.Bind(ComboBox.SelectedIndexProperty, new Binding("EstadoIndex"));
+        estado.Bind(ComboBox.SelectedIndexProperty, new Binding("Estado"));
         grid.Children.Add(estado);
 
         TextBox numeroProcesso = new() {
@@ -75,7 +75,7 @@ public partial class MainWindow : Window, IDialogos
         Grid.SetColumn(guardar, 4);
         // The row's data context is the entity, not the window's view model, so the binding walks
         // up to the nearest ItemsControl and uses the command on its DataContext.
-        guardar.Bind(Button.CommandProperty, new Binding("DataContext.GuardarEntidadeCommand") {
+        guardar.Bind(Button.CommandProperty, new Binding("DataContext.GuardarPedidoCommand") {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) {
                 AncestorType = typeof(ItemsControl)
             }

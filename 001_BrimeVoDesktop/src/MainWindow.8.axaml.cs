@@ -39,13 +39,13 @@ public partial class MainWindow : Window, IDialogos
                     // The button sits on the right of the DockPanel. Its command is taken from the
                     // DataContext of the nearest ItemsControl ancestor, because the row's own
                     // DataContext is the announcement, not the object that owns
-                    // AbrirAnuncioCommand. The empty Binding passes the whole announcement as the
+                    // AbrirCalculoCommand. The empty Binding passes the whole announcement as the
                     // parameter.
                     Classes = { "primario" },
                     Content = "Abrir ↗",
                     VerticalAlignment = VerticalAlignment.Center,
                     [DockPanel.DockProperty] = Dock.Right,
-                    [!Button.CommandProperty] = new Binding("DataContext.AbrirAnuncioCommand")
+                    [!Button.CommandProperty] = new Binding("DataContext.AbrirCalculoCommand")
                     {
                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
                     },
@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IDialogos
                             Classes = { "mudo" },
                             FontSize = 12,
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("Texto"),
+                            [!TextBlock.TextProperty] = new Binding("Descricao"),
                         },
                     },
                 },
@@ -86,7 +86,7 @@ public partial class MainWindow : Window, IDialogos
         {
             new Run { Foreground = Cinzento, [!Run.TextProperty] = new Binding("Quando") },
             new Run("  "),
-            new Run { Foreground = Cinzento, [!Run.TextProperty] = new Binding("Utilizador") },
+            new Run { Foreground = Cinzento, [!Run.TextProperty] = new Binding("Autor") },
             new Run("  ·  "),
             new Run { FontWeight = FontWeight.SemiBold, [!Run.TextProperty] = new Binding("Campo") },
             new Run(": "),

@@ -1,8 +1,8 @@
 /*
  * Builds the two row layouts in code, each returning the root panel of a new control tree for one
  * list item. Every value is bound by property name to the row's data context, so a to-do item
- * needs Texto, Data, Autor, Feito and PodeRetirar. A history entry needs only Data, Autor and
- * Texto.
+ * needs Texto, Via, Etiqueta, Entregue and PodeRetirar. A history entry needs only Quando, Autor
+ * and Texto.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -19,7 +19,7 @@ public partial class MainWindow : Window, IDialogos
     private static partial class Modelos
     {
         // Linha de pendência: botão de retirada, autor, data e marcação com o texto.
-        public static object LinhaPendencia(IServiceProvider provedor)
+        public static object LinhaPendencia(IServiceProvider? provedor)
         {
             var linha = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
 
@@ -29,7 +29,7 @@ public partial class MainWindow : Window, IDialogos
             DockPanel.SetDock(retirar, Dock.Right);
             retirar.Bind(Visual.IsVisibleProperty, new Binding("PodeRetirar"));
             // Comando do DetalheViewModel do ItemsControl que contém a linha.
-            retirar.Bind(Button.CommandProperty, new Binding("DataContext.RetirarCmd")
+            retirar.Bind(Button.CommandProperty, new Binding("DataContext.RetirarDocumentoCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
@@ -45,7 +45,7 @@ public partial class MainWindow : Window, IDialogos
                 Margin = new Thickness(8, 0, 8, 0)
             };
             DockPanel.SetDock(autor, Dock.Right);
-            autor.Bind(TextBlock.TextProperty, new Binding("Autor"));
+            autor.Bind(TextBlock.TextProperty, new Binding("Etiqueta"));
             autor.Classes.Add("mudo");
             linha.Children.Add(autor);
 
@@ -58,12 +58,12 @@ public partial class MainWindow : Window, IDialogos
                 VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(data, Dock.Left);
-            data.Bind(TextBlock.TextProperty, new Binding("Data"));
+            data.Bind(TextBlock.TextProperty, new Binding("Via"));
             data.Classes.Add("mudo");
             linha.Children.Add(data);
 
             var marca = new CheckBox();
-            marca.Bind(CheckBox.IsCheckedProperty, new Binding("Feito"));
+            marca.Bind(CheckBox.IsCheckedProperty, new Binding("Entregue"));
             var texto = new TextBlock { TextWrapping = TextWrapping.Wrap };
             texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
             marca.Content = texto;
@@ -75,14 +75,14 @@ public partial class MainWindow : Window, IDialogos
         }
 
         // Linha de ocorrência: cabeçalho "data · autor" e o texto abaixo.
-        public static object LinhaOcorrencia(IServiceProvider provedor)
+        public static object LinhaOcorrencia(IServiceProvider? provedor)
         {
             var painel = new StackPanel { Margin = new Thickness(0, 4, 0, 4) };
 
             var cabecalho = new TextBlock { FontSize = 11 };
             cabecalho.Classes.Add("mudo");
             var data = new Run();
-            data.Bind(Run.TextProperty, new Binding("Data"));
+            data.Bind(Run.TextProperty, new Binding("Quando"));
             cabecalho.Inlines!.Add(data);
             // A plain run between the two bound runs puts the separator into the single header
             // line.

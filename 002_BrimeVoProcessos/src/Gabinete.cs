@@ -11,7 +11,6 @@
 using System.Data.Common;
 using System.Text.Json;
 using Dapper;
-using BrimeVo.Core.Licenciamento;
 using BrimeVo.Core.Models.Licenciamento;
 using Microsoft.Data.Sqlite;
 

@@ -9,16 +9,6 @@ using BrimeVo.Core.Services.Licenciamento;
 
 namespace BrimeVo.Processos;
 
-/// <summary>
-/// Nomes.De shows every value after Concluido as Cancelado, so a member added here needs its own
-/// arm there.
-/// </summary>
-public enum EstadoProcesso { EmCurso, Pendente, Concluido, Cancelado }
-
-public enum PendenteDe { ClienteFinal, EntidadeAdjudicante, EntidadeLicenciadora, Vistoria }
-
-public enum EstadoPedido { PorEntregar, Entregue, EmConsulta, Deferido, Indeferido, Arquivado }
-
 /// <summary>Uma instalação em licenciamento — uma linha do POGeral.</summary>
 public sealed class Processo
 {

@@ -13,6 +13,10 @@ namespace BrimeVo.Processos
         Outra
     }
 
+    /// <summary>
+    /// Nomes.De shows every value after Concluido as Cancelado, so a member added here needs its own
+    /// arm there.
+    /// </summary>
     public enum EstadoProcesso
     {
         EmCurso,
