@@ -156,8 +156,9 @@ public partial class DetalheViewModel : ObservableObject
     private void CarregarDocumentos()
     {
         Documentos.Clear();
-        // Each row receives Gabinete and _mudou so that it can save its own changes.
-        foreach (var d in _g.Documentos(Id)) Documentos.Add(new(d, _g, _mudou));
+        // Each row receives Gabinete, to save its own changes, and a callback that updates the
+        // delivered count and then runs _mudou.
+        foreach (var d in _g.Documentos(Id)) Documentos.Add(new(d, _g, () => { OnPropertyChanged(nameof(PendentesDocumentos)); _mudou(); }));
         OnPropertyChanged(nameof(PendentesDocumentos));
     }
 

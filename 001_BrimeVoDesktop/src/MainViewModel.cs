@@ -75,7 +75,7 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private DetalheViewModel? _detalhe;
     /// <summary>
-    /// True only during the Selecionado assignment inside Filtrar, so that OnSelecionadoChanged
+    /// True only while Filtrar refills the list and reselects, so that OnSelecionadoChanged
     /// keeps the current Detalhe when the reselected process is the one already shown.
     /// </summary>
     private bool _manterDetalhe;
@@ -185,14 +185,16 @@ public partial class MainViewModel : ObservableObject
                 _ => true,
             }).ToList();
 
+        // The kept process is selected only if it survived the filter.
+        var atual = filtrados.FirstOrDefault(i => i.Processo.Id == manter);
+        // Set before the list is emptied, because the list view then clears its selection and
+        // passes that null back to Selecionado.
+        _manterDetalhe = atual is not null && Detalhe?.Id == atual.Processo.Id;
         Processos.Clear();
         foreach (var i in filtrados) Processos.Add(i);
         // Contagem is computed, so its change is announced by hand after the list is refilled.
         OnPropertyChanged(nameof(Contagem));
 
-        // The kept process is selected only if it survived the filter.
-        var atual = filtrados.FirstOrDefault(i => i.Processo.Id == manter);
-        _manterDetalhe = atual is not null && Detalhe?.Id == atual.Processo.Id;
         Selecionado = atual;
         // Reset at once, so that a selection made by the user always builds a fresh detail.
         _manterDetalhe = false;
@@ -231,7 +233,12 @@ public partial class MainViewModel : ObservableObject
         _definicoes.Guardar();
         // O autor escreve-se nos eventos — o gabinete reabre-se com ele
         if (Gabinete is not null && !string.IsNullOrWhiteSpace(value))
+        {
             Gabinete = Gabinete.Abrir(Gabinete.Pasta, value);
+            // The open detail is rebuilt on the reopened office, so what it writes carries the new
+            // name too.
+            OnSelecionadoChanged(Selecionado);
+        }
     }
 
     partial void OnProcuraChanged(string value) => Filtrar();

@@ -297,7 +297,7 @@ namespace BrimeVo.Desktop
                                 Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Avalonia.Thickness(0, 6, 0, 0),
                                 Children =
                                 {
-                                    new Button { Content = "Abrir 2_Projeto", [!Button.CommandProperty] = new Binding("AbrirProjetoCommand") },
+                                    new Button { Content = "Abrir 2__Projeto", [!Button.CommandProperty] = new Binding("AbrirProjetoCommand") },
                                     new TextBlock { Classes = { "mudo" }, FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
                                                     Text = "Sem conta? Os planos do GPLtec começam no Gabinete — peça acesso na página de entrada." }
                                 }
