@@ -12,10 +12,11 @@ public static class NordeRioOnline
 {
     public static readonly Uri Inicio = new("https://norderio.example/");
 
-    public static readonly IReadOnlyList<CalculoOnline> Calculos =
-    [
+    /// <summary>An array, so that a window binding such as Calculos[0] can index it.</summary>
+    public static readonly IReadOnlyList<CalculoOnline> Calculos = new CalculoOnline[]
+    {
         new("Vaporização", "capacidade de vaporização dos recipientes para o consumo pedido", new(Inicio, "calculos/vaporizacao")),
         new("Distâncias de segurança", "afastamentos dos recipientes a edifícios, vias e limites", new(Inicio, "calculos/distancias-seguranca")),
         new("Rede de Gás", "dimensionamento da rede, perdas de carga e memória de cálculo", new(Inicio, "calculos/rede-gas")),
-    ];
+    };
 }
