@@ -20,7 +20,7 @@ public sealed class Definicoes
     /// </summary>
     public string Autor { get; set; } = Environment.UserName;
 
-    public static string Pasta => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VALRIDORProcessos");
+    public static string Pasta => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "VALRIDORProcessos");
     private static string Ficheiro => Path.Combine(Pasta, "definicoes.json");
 
     public static Definicoes Carregar()

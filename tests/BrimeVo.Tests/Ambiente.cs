@@ -33,7 +33,7 @@ public static class Ambiente
         File.WriteAllText(abrir, $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{RegistoAbrir}'\n");
         File.SetUnixFileMode(abrir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Raiz, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Raiz, "config"));
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Raiz, true);
     }
