@@ -63,7 +63,7 @@ public static class ImportacaoExcel
             };
             if (Valor("estado") is { } estado)
             {
-                var e = Enum.GetValues<EstadoProcesso>().Where(x => Normal(Nomes.De(x)) == Normal(estado)).Cast<EstadoProcesso?>().FirstOrDefault();
+                var e = PorNome<EstadoProcesso>(estado, Nomes.De);
                 if (e is null) avisos.Add($"Estado desconhecido: {estado}");
                 else p.Estado = e;
             }
@@ -99,7 +99,7 @@ public static class ImportacaoExcel
         var ok = true;
         if (tipologia is not null)
         {
-            var t = Enum.GetValues<Tipologia>().Where(x => Normal(x.Nome()) == Normal(tipologia)).Cast<Tipologia?>().FirstOrDefault();
+            var t = PorNome<Tipologia>(tipologia, ClassificacaoInstalacao.Nome);
             if (t is null) { avisos.Add($"Tipologia desconhecida: {tipologia}"); ok = false; }
             else r.Tipologia = t.Value;
         }
@@ -113,6 +113,10 @@ public static class ImportacaoExcel
         else { avisos.Add($"Capacidade não é um número: {capacidade}"); ok = false; }
         return ok ? r : null;
     }
+
+    /// <summary>O membro do enum cujo nome legível é este texto, ou null.</summary>
+    private static T? PorNome<T>(string texto, Func<T, string> nome) where T : struct, Enum
+        => Enum.GetValues<T>().Where(x => Normal(nome(x)) == Normal(texto)).Cast<T?>().FirstOrDefault();
 
     /// <summary>A chave de um título de coluna: a coluna do processo, ou o nome do campo do recipiente.</summary>
     private static string? Chave(string titulo)
