@@ -234,10 +234,20 @@ public partial class MainViewModel : ObservableObject
         // O autor escreve-se nos eventos — o gabinete reabre-se com ele
         if (Gabinete is not null && !string.IsNullOrWhiteSpace(value))
         {
-            Gabinete = Gabinete.Abrir(Gabinete.Pasta, value);
-            // The open detail is rebuilt on the reopened office, so what it writes carries the new
-            // name too.
-            OnSelecionadoChanged(Selecionado);
+            try
+            {
+                Gabinete = Gabinete.Abrir(Gabinete.Pasta, value);
+                // The open detail is rebuilt on the reopened office, so what it writes carries the
+                // new name too.
+                OnSelecionadoChanged(Selecionado);
+            }
+            catch (Exception e) when
+                (e is System.IO.IOException or UnauthorizedAccessException
+                      or Microsoft.Data.Sqlite.SqliteException)
+            {
+                // As in AbrirGabinete, the previous Gabinete stays and only Mensagem reports it.
+                Mensagem = "Não foi possível abrir a pasta: " + e.Message;
+            }
         }
     }
 

@@ -67,6 +67,10 @@ public class JanelaTestes
 
         Assert.Contains("\"Autor\": \"Bruno\"", Definicoes);
         Assert.Equal("Bruno", g.Historico(p.Id)[0].Autor);
+
+        File.WriteAllText(Path.Combine(g.Pasta, Gabinete.FicheiroBase), new string('x', 4096));
+        j.Escrever(j.Campo<TextBox>("Quem trabalha:"), "Carla");
+        Assert.Contains(j.Textos(), t => t.StartsWith("Não foi possível abrir a pasta: "));
     }
 
     [AvaloniaFact]
