@@ -44,7 +44,9 @@ public static class LeitorXlsx
         XDocument? Doc(string nome)
         {
             var entrada = zip.GetEntry(nome);
-            return entrada is null ? null : XDocument.Load(entrada.Open());
+            if (entrada is null) return null;
+            using var conteudo = entrada.Open();
+            return XDocument.Load(conteudo);
         }
 
         // Os textos partilhados: as células devolvem índices, não texto.
