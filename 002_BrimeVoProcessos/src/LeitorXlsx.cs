@@ -126,7 +126,9 @@ public static class LeitorXlsx
             .Where(e => e.FullName.StartsWith("xl/worksheets/") && e.FullName.EndsWith(".xml"))
             .OrderBy(e => e.FullName)
             .FirstOrDefault();
-        return entrada is null ? null : XDocument.Load(entrada.Open());
+        if (entrada is null) return null;
+        using var conteudo = entrada.Open();
+        return XDocument.Load(conteudo);
     }
 
     /// <summary>
