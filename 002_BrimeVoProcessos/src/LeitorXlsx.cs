@@ -126,9 +126,7 @@ public static class LeitorXlsx
             .Where(e => e.FullName.StartsWith("xl/worksheets/") && e.FullName.EndsWith(".xml"))
             .OrderBy(e => e.FullName)
             .FirstOrDefault();
-        if (entrada is null) return null;
-        using var conteudo = entrada.Open();
-        return XDocument.Load(conteudo);
+        return entrada is null ? null : doc(entrada.FullName);
     }
 
     /// <summary>
