@@ -10,7 +10,7 @@ using System.IO;
 namespace BrimeVo.Desktop;
 
 /// <summary>
-/// Abre uma pasta no gestor de ficheiros do sistema (#50). No Windows é
+/// Abre uma pasta no gestor de ficheiros do sistema. No Windows é
 /// o explorador; em macOS o open; em Linux tenta o gestor do ambiente
 /// gráfico.
 /// </summary>

@@ -19,10 +19,10 @@ using BrimeVo.Processos;
 namespace BrimeVo.Desktop;
 
 /// <summary>
-/// A janela principal: o gabinete com os processos que tenho em curso
-/// (#49, #53). Abrir uma pasta à mão também serve — fica lembrada como o
+/// A janela principal: o gabinete com os processos que tenho em curso.
+/// Abrir uma pasta à mão também serve — fica lembrada como o
 /// gabinete desta máquina. Ao escolher um processo mostra-se, na metade
-/// de baixo, o detalhe editável dele (#54).
+/// de baixo, o detalhe editável dele.
 /// </summary>
 public partial class MainViewModel : ObservableObject
 {
@@ -34,12 +34,11 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private Gabinete? _gabinete;
 
-    /// <summary>O que mostrar da lista (#56).</summary>
+    /// <summary>O que mostrar da lista.</summary>
     [ObservableProperty] private int _filtro;
 
     /// <summary>
-    /// O processo escolhido na lista; o detalhe é montado à volta dele
-    /// (#54).
+    /// O processo escolhido na lista; o detalhe é montado à volta dele.
     /// </summary>
     [ObservableProperty] private ProcessoItem? _selecionado;
 
@@ -63,7 +62,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// A mesma lista, antes de o filtro correr — a procura e o filtro
-    /// tratam toda (#56).
+    /// tratam toda.
     /// </summary>
     private List<ProcessoItem> _todos = [];
 
@@ -80,12 +79,12 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private bool _manterDetalhe;
 
-    /// <summary>O nome do executor, para assinar os eventos (#68).</summary>
+    /// <summary>O nome do executor, para assinar os eventos.</summary>
     [ObservableProperty] private string _autor = "";
 
     /// <summary>
     /// A procura na lista — filtra enquanto se escreve, no título e no
-    /// subtítulo (#56).
+    /// subtítulo.
     /// </summary>
     [ObservableProperty] private string _procura = "";
 
@@ -95,7 +94,7 @@ public partial class MainViewModel : ObservableObject
 
     public string PastaTexto => Gabinete?.Pasta ?? "Nenhuma pasta escolhida";
 
-    /// <summary>Quantos estão a mostrar de quantos há (#56).</summary>
+    /// <summary>Quantos estão a mostrar de quantos há.</summary>
     public string Contagem =>
         Gabinete is null ? "" : $"{Processos.Count} de {_todos.Count} processos";
 
@@ -105,7 +104,7 @@ public partial class MainViewModel : ObservableObject
         // Setting Autor runs OnAutorChanged, which saves it back; Gabinete is still null here, so
         // nothing is reopened.
         Autor = definicoes.Autor;
-        // Da última vez já fica aberto, se a pasta ainda existir (#79)
+        // Da última vez já fica aberto, se a pasta ainda existir
         if (!string.IsNullOrWhiteSpace(definicoes.PastaGabinete) &&
             Directory.Exists(definicoes.PastaGabinete))
             AbrirGabinete(definicoes.PastaGabinete);
@@ -126,7 +125,7 @@ public partial class MainViewModel : ObservableObject
             Gabinete = Gabinete.Abrir(pasta, Autor);
             // Mesmo guardando o caminho que o útimo gabinete automaticamente
             // aberto em PastaGabinete, altera manualmente PastaGabinete através
-            // da opção "Escolher pasta", a mudança será realizada no json (#35)
+            // da opção "Escolher pasta", a mudança será realizada no json
             _definicoes.PastaGabinete = Gabinete.Pasta;
             _definicoes.Guardar();
             Recarregar();
@@ -143,7 +142,7 @@ public partial class MainViewModel : ObservableObject
     /// A lista vivia capturada à sessão: um processo acrescentado por afiliado
     /// apareceria só no gabinete seguinte, e se ele já lá estivesse, o que
     /// seguisse em detalhe era a cópia antiga. Recarregado tudo, o que está
-    /// aberto perde o assento e é repetido pelo id (#83).
+    /// aberto perde o assento e é repetido pelo id.
     /// </summary>
     public void Recarregar()
     {
@@ -158,7 +157,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A procura e o que mostrar, feitas em memória (#89).
+    /// A procura e o que mostrar, feitas em memória.
     /// </summary>
     private void Filtrar(string? manter = null)
     {
@@ -205,7 +204,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Ao escolher um processo monta-se o detalhe dele (#54).
+    /// Ao escolher um processo monta-se o detalhe dele.
     /// </summary>
     partial void OnSelecionadoChanged(ProcessoItem? value)
     {
@@ -304,21 +303,21 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// O pacote do pedido — uma pasta com o pedido de origem e os
-    /// documentos (#86).
+    /// O pacote do pedido — um .zip com o pedido de origem e os
+    /// documentos.
     /// </summary>
     [RelayCommand]
     private async Task ImportarPedido()
     {
         if (Gabinete is null || Dialogos is null) return;
-        var pasta = await Dialogos.EscolherPedido();
-        if (pasta is null) return;
+        var caminho = await Dialogos.EscolherPedido();
+        if (caminho is null) return;
 
         try
         {
             // The result carries the process, whether it was new, and how many documents were
             // copied.
-            var r = PacotePedido.Importar(Gabinete, pasta);
+            var r = PacotePedido.Importar(Gabinete, caminho);
             Procura = "";
             Filtro = 0;
             Recarregar();

@@ -9,7 +9,7 @@ using System.Diagnostics;
 namespace BrimeVo.Desktop;
 
 /// <summary>
-/// Abre uma página na Internet no navegador por omissão (#100).
+/// Abre uma página na Internet no navegador por omissão.
 /// </summary>
 public static class Navegador
 {

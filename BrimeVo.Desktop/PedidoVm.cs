@@ -7,7 +7,7 @@ using BrimeVo.Processos;
 
 namespace BrimeVo.Desktop;
 
-/// <summary>Uma via do pedido — nome e estados vêm da enciclopédia (#56).</summary>
+/// <summary>Uma via do pedido — nome e estados vêm da enciclopédia.</summary>
 public partial class PedidoVm : ObservableObject
 {
     public Via Via { get; init; }

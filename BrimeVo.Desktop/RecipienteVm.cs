@@ -8,8 +8,7 @@ using BrimeVo.Processos;
 namespace BrimeVo.Desktop;
 
 /// <summary>
-/// Uma linha da tabela de recipientes — os nomes saem da enciclopédia
-/// (#56).
+/// Uma linha da tabela de recipientes — os nomes saem da enciclopédia.
 /// </summary>
 public partial class RecipienteVm : ObservableObject
 {
