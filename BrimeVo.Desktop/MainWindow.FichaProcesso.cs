@@ -291,7 +291,7 @@ namespace BrimeVo.Desktop
                                                                   TextWrapping = TextWrapping.Wrap, FontSize = 12 }
                             },
                             new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Calculos"), Margin = new Avalonia.Thickness(0, 6, 0, 0),
-                                               ItemTemplate = ModeloAnuncio },
+                                               ItemTemplate = ModeloCalculo },
                             new StackPanel
                             {
                                 Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Avalonia.Thickness(0, 6, 0, 0),

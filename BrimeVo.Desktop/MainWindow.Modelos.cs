@@ -1,8 +1,8 @@
 /*
  * Builds the two row layouts in code, each returning the root panel of a new control tree for one
- * list item. Every value is bound by property name to the row's data context, so a to-do item
- * needs Texto, Via, Etiqueta, Entregue and PodeRetirar. A history entry needs only Quando, Autor
- * and Texto.
+ * list item. Every value is bound by property name to the row's data context, so a document row
+ * needs Texto, Via, Etiqueta, Entregue and PodeRetirar. A note needs only Quando, Autor and
+ * Texto.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -18,14 +18,14 @@ public partial class MainWindow : Window, IDialogos
 {
     private static partial class Modelos
     {
-        // Linha de pendência: botão de retirada, autor, data e marcação com o texto.
+        // Linha de pendência: botão de retirada, etiqueta, via e marcação com o texto.
         public static object LinhaPendencia(IServiceProvider? provedor)
         {
             var linha = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
 
             var retirar = new Button { Content = "Retirar" };
             // A DockPanel places children in the order they are added, so the right-docked button
-            // goes in first to take the far right edge, and the author then sits just to its left.
+            // goes in first to take the far right edge, and the label then sits just to its left.
             DockPanel.SetDock(retirar, Dock.Right);
             retirar.Bind(Visual.IsVisibleProperty, new Binding("PodeRetirar"));
             // Comando do DetalheViewModel do ItemsControl que contém a linha.
@@ -38,37 +38,37 @@ public partial class MainWindow : Window, IDialogos
             retirar.Bind(Button.CommandParameterProperty, new Binding());
             linha.Children.Add(retirar);
 
-            var autor = new TextBlock
+            var etiqueta = new TextBlock
             {
                 FontSize = 11,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0, 8, 0)
             };
-            DockPanel.SetDock(autor, Dock.Right);
-            autor.Bind(TextBlock.TextProperty, new Binding("Etiqueta"));
-            autor.Classes.Add("mudo");
-            linha.Children.Add(autor);
+            DockPanel.SetDock(etiqueta, Dock.Right);
+            etiqueta.Bind(TextBlock.TextProperty, new Binding("Etiqueta"));
+            etiqueta.Classes.Add("mudo");
+            linha.Children.Add(etiqueta);
 
-            // The fixed width of 120 keeps the date column the same on every row, so the texts
+            // The fixed width of 120 keeps the via column the same on every row, so the texts
             // line up.
-            var data = new TextBlock
+            var via = new TextBlock
             {
                 FontSize = 11,
                 Width = 120,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            DockPanel.SetDock(data, Dock.Left);
-            data.Bind(TextBlock.TextProperty, new Binding("Via"));
-            data.Classes.Add("mudo");
-            linha.Children.Add(data);
+            DockPanel.SetDock(via, Dock.Left);
+            via.Bind(TextBlock.TextProperty, new Binding("Via"));
+            via.Classes.Add("mudo");
+            linha.Children.Add(via);
 
             var marca = new CheckBox();
             marca.Bind(CheckBox.IsCheckedProperty, new Binding("Entregue"));
             var texto = new TextBlock { TextWrapping = TextWrapping.Wrap };
             texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
             marca.Content = texto;
-            // Added last with no dock, the check box fills the space left between the date and the
-            // author, and its text wraps there.
+            // Added last with no dock, the check box fills the space left between the via and the
+            // label, and its text wraps there.
             linha.Children.Add(marca);
 
             return linha;

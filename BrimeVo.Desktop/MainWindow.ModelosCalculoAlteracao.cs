@@ -1,6 +1,6 @@
 /*
  * Defines the main window, which also implements IDialogos, and builds two list item templates in
- * code rather than markup. One shows an announcement with its title, text and an open button; the
+ * code rather than markup. One shows a calculation with its title, text and an open button; the
  * other shows one change-history line as a single wrapped paragraph of runs. Both templates are
  * static, so every list that uses them shares the same definitions, and each row gets its data
  * only through bindings to the item it displays.
@@ -25,8 +25,8 @@ public partial class MainWindow : Window, IDialogos
     /// </summary>
     static readonly IBrush Cinzento = new ImmutableSolidColorBrush(0xFF64748B);
 
-    /// <summary>Um anúncio da lista, com o botão que o abre.</summary>
-    static readonly FuncDataTemplate<object> ModeloAnuncio = new FuncDataTemplate<object>((_, _) => new Border
+    /// <summary>Um cálculo da lista, com o botão que o abre.</summary>
+    static readonly FuncDataTemplate<object> ModeloCalculo = new FuncDataTemplate<object>((_, _) => new Border
     {
         Classes = { "anuncio" },
         Margin = new Thickness(0, 3),
@@ -38,8 +38,8 @@ public partial class MainWindow : Window, IDialogos
                 {
                     // The button sits on the right of the DockPanel. Its command is taken from the
                     // DataContext of the nearest ItemsControl ancestor, because the row's own
-                    // DataContext is the announcement, not the object that owns
-                    // AbrirCalculoCommand. The empty Binding passes the whole announcement as the
+                    // DataContext is the calculation, not the object that owns
+                    // AbrirCalculoCommand. The empty Binding passes the whole calculation as the
                     // parameter.
                     Classes = { "primario" },
                     Content = "Abrir ↗",
