@@ -204,7 +204,7 @@ public partial class DetalheViewModel : ObservableObject
         // .Value reads are not null.
         var norma = Recipientes
             .Where(r => r.Capacidade is > 0 && r.Quantidade is >= 1)
-            .Select(r => new RecipienteProcesso { Tipologia = (Core.Models.Licenciamento.Tipologia)r.Tipologia, Quantidade = (int)r.Quantidade!.Value, CapacidadeM3 = (double)r.Capacidade!.Value })
+            .Select(r => new RecipienteProcesso { Tipologia = (Tipologia)r.Tipologia, Quantidade = (int)r.Quantidade!.Value, CapacidadeM3 = (double)r.Capacidade!.Value })
             .ToList();
         _g.GuardarRecipientes(Id, norma);
         Carregar(); _mudou();

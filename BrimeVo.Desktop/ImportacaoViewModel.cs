@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrimeVo.Processos;
 

@@ -2,17 +2,12 @@
  * Builds the main window in code, binding each control by property name to the data context.
  */
 using System;
-using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using BrimeVo.Processos;
 
 namespace BrimeVo.Desktop;
 

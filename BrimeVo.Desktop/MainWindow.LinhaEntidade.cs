@@ -10,7 +10,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BrimeVo.Processos;
 
 namespace BrimeVo.Desktop;
 

@@ -13,7 +13,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using BrimeVo.Processos;
 
 namespace BrimeVo.Desktop;
 

@@ -4,7 +4,6 @@
  */
 using System;
 using Avalonia;
-using Avalonia.Markup.Xaml;
 
 namespace BrimeVo.Desktop;
 

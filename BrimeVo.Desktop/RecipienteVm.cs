@@ -3,7 +3,6 @@
  * list, and quantity and capacity may be left empty.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using BrimeVo.Processos;
 
 namespace BrimeVo.Desktop;
 

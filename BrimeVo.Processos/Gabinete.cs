@@ -8,7 +8,6 @@
  * with the remote author and instant. Whenever a case is created or its tanks change,
  * SincronizarDocumentos recomputes the case's required documents from the matrix.
  */
-using System.Data.Common;
 using System.Text.Json;
 using Dapper;
 using BrimeVo.Core.Models.Licenciamento;

@@ -3,7 +3,6 @@
  * In each, the discard arm serves the last member and any other value, such as a newly added
  * member or an undefined cast integer, so those show the last label.
  */
-using BrimeVo.Core.Models.Licenciamento;
 
 namespace BrimeVo.Processos;
 

@@ -3,7 +3,6 @@
  * and carries its payload as the Dados string. The other records describe payload contents:
  * fields, containers, case opening and state updates.
  */
-using System.Text.Json;
 
 namespace BrimeVo.Processos;
 
