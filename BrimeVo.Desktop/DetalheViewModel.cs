@@ -86,10 +86,10 @@ public partial class DetalheViewModel : ObservableObject
     public string[] PendentesDe => Opcoes.PendentesDe;
     public string[] Espacos => Opcoes.Espacos;
     /// <summary>
-    /// Index 1 of Estados is the pending state; OnEstadoChanged raises this property's notification
-    /// because it is derived.
+    /// True when the chosen entry of Estados is the pending state; OnEstadoChanged raises this
+    /// property's notification because it is derived.
     /// </summary>
-    public bool EPendente => Estado == 1;
+    public bool EPendente => Opcoes.Estado(Estado) == EstadoProcesso.Pendente;
 
     partial void OnEstadoChanged(int value) => OnPropertyChanged(nameof(EPendente));
 

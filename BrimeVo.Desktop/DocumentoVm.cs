@@ -15,37 +15,35 @@ namespace BrimeVo.Desktop;
 /// </summary>
 public partial class DocumentoVm : ObservableObject
 {
-    private readonly DocumentoProcesso _documento;
     private readonly Gabinete _gabinete;
     private readonly Action _alterado;
 
     public DocumentoVm(DocumentoProcesso d, Gabinete g, Action alterado)
     {
-        _documento = d;
         _gabinete = g;
         _alterado = alterado;
-        Documento = _documento;
+        Documento = d;
         // Assigns the backing field, not the generated property, so loading the stored state does
         // not trigger OnEntregueChanged and re-record it.
-        _entregue = _documento.Entregue;
+        _entregue = Documento.Entregue;
     }
 
     public DocumentoProcesso Documento { get; }
 
-    public string Via => Nomes.De(_documento.Via);
+    public string Via => Nomes.De(Documento.Via);
 
-    public string Texto => _documento.Documento;
+    public string Texto => Documento.Documento;
 
     /// <summary>
     /// For example, a required document still to be confirmed gets "obrigatório · a confirmar".
     /// </summary>
     public string Etiqueta =>
-        !_documento.Obrigatorio ? "acrescentado"
-        : !_documento.AConfirmar ? "obrigatório"
+        !Documento.Obrigatorio ? "acrescentado"
+        : !Documento.AConfirmar ? "obrigatório"
         : "obrigatório · a confirmar";
 
     /// O que é obrigatório por outorgante não se retira — só o que se acrescentou.
-    public bool PodeRetirar => !_documento.Obrigatorio;
+    public bool PodeRetirar => !Documento.Obrigatorio;
 
     [ObservableProperty]
     private bool _entregue;

@@ -48,14 +48,14 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public IDialogos? Dialogos { get; set; }
 
-    public IReadOnlyList<BrimeVo.Processos.CalculoOnline> Calculos =>
+    public IReadOnlyList<CalculoOnline> Calculos =>
         NordeRioOnline.Calculos;
 
     [RelayCommand]
     private void AbrirNordeRio() => Navegador.Abrir(NordeRioOnline.Inicio);
 
     [RelayCommand]
-    private void AbrirCalculo(BrimeVo.Processos.CalculoOnline c) =>
+    private void AbrirCalculo(CalculoOnline c) =>
         Navegador.Abrir(c.Endereco);
 
     public string[] Filtros => Opcoes.Filtros;

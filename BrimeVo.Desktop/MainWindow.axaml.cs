@@ -58,7 +58,6 @@ public partial class MainWindow : Window, IDialogos
     {
         var janela = new ImportacaoWindow { DataContext = vm };
         // Awaits until the modal window closes; closing it without a result yields false.
-        var resultado = await janela.ShowDialog<bool>(this);
-        return resultado;
+        return await janela.ShowDialog<bool>(this);
     }
 }

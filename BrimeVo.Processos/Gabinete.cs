@@ -722,9 +722,9 @@ public sealed class Gabinete
         // An unknown case is ignored.
         var p = Obter(processoId);
         if (p is null) return;
-        // A case without a class, or with its zero value, gets an empty list, so the steps below
-        // leave none of its documents required.
-        var matriz = p.Classe is { } classe and not 0 ? Matriz(classe) : new List<DocumentoMatriz>();
+        // A case without a class, or of class B1, gets an empty list, so the steps below leave
+        // none of its documents required.
+        var matriz = p.Classe is { } classe and not ClasseInstalacao.B1 ? Matriz(classe) : new List<DocumentoMatriz>();
         using var c = Ligar();
         using var tx = c.BeginTransaction();
         // Clearing first and then setting means documents the matrix no longer asks for stay as
@@ -764,7 +764,7 @@ public sealed class Gabinete
     public void MarcarDocumento(int id, bool entregue)
     {
         // An unknown id returns without writing.
-        if (Doc(id) is not { } d) return;
+        if (Doc(id) is null) return;
         using var c = Ligar();
         c.Execute("UPDATE documentos SET entregue=@entregue WHERE id=@id", new { id, entregue });
     }
@@ -774,7 +774,7 @@ public sealed class Gabinete
     {
         // True only when one row was deleted; required rows are kept by the obrigatorio=0
         // condition, and the call then returns false.
-        if (Doc(id) is not { } d) return false;
+        if (Doc(id) is null) return false;
         using var c = Ligar();
         return c.Execute("DELETE FROM documentos WHERE id=@id AND obrigatorio=0", new { id }) == 1;
     }
@@ -866,10 +866,7 @@ public sealed class Gabinete
                 case "recipientes" when !novo:
                     return AplicarRecipientes(op, Ler<DadosRecipientes>(op).Lista);
                 case "pedido" when !novo:
-                {
-                    var d = Ler<DadosPedido>(op);
-                    return AplicarPedido(op, d);
-                }
+                    return AplicarPedido(op, Ler<DadosPedido>(op));
                 case "nota" when !novo:
                 {
                     var d = Ler<DadosNota>(op);
