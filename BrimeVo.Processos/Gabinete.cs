@@ -516,12 +516,12 @@ public sealed class Gabinete
         if (string.IsNullOrWhiteSpace(p.Designacao))
             throw new ArgumentException("O processo precisa de uma designação.");
         var atuais = Obter(p.Id) ?? throw new InvalidOperationException("Processo inexistente.");
-        // novos is built from the stored row and supplies the before values for the history.
-        var novos = Campos(atuais);
+        // antes is built from the stored row and supplies the before values for the history.
+        var antes = Campos(atuais);
         // Compares the display values, after trimming and blank-to-null. Example: stored Morada
         // null, incoming "  Rua X " gives "Rua X", which differs, so one row with antes null and
         // depois "Rua X".
-        var mudados = Campos(p).Where(kv => novos[kv.Key] != kv.Value).ToList();
+        var mudados = Campos(p).Where(kv => antes[kv.Key] != kv.Value).ToList();
         // With nothing changed there is no write, and atualizado_em keeps its old value.
         if (mudados.Count == 0) return;
         var agora = Agora();
@@ -541,7 +541,7 @@ public sealed class Gabinete
             """, Parametros(p), tx);
         // History rows carry the labels and display names from Campos, not the column names.
         foreach (var (campo, depois) in mudados)
-            Historico(c, tx, p.Id, campo, novos[campo], depois, agora);
+            Historico(c, tx, p.Id, campo, antes[campo], depois, agora);
         tx.Commit();
     }
 
