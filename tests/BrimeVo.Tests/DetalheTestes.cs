@@ -1,5 +1,5 @@
 /*
- * The detail of a process (PLAN.md jobs 10–17), worked through its tabs in the main window.
+ * The detail of a process, worked through its tabs in the main window.
  */
 using System.Text.RegularExpressions;
 using Avalonia;

@@ -1,5 +1,5 @@
 /*
- * The main window's jobs (PLAN.md 1–9), each started as the program starts it and read from what
+ * The main window's jobs, each started as the program starts it and read from what
  * the window shows.
  */
 using Avalonia.Controls;
